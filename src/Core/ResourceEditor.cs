@@ -68,7 +68,9 @@ namespace TKHashTool.Core {
 				String[] values = line.Split('=');
 
 				if (values.Length > 1 && values[0] == settingName) {
-					return values[1];
+					// A value that spilled onto the following lines is read across them; their
+					// line breaks are not part of it.
+					return values[1].Replace("\r\n", "");
 				}
 			}
 

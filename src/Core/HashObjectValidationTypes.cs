@@ -1,0 +1,10 @@
+namespace TKHashTool.Core {
+	public enum HashObjectValidationTypes {
+		HoDuplicateFile,
+		HoGenericError,
+		HoPathOverride,
+		HoHashDifferent,
+		HoMissingFile,
+		HoExtraFile
+	}
+}
