@@ -61,7 +61,7 @@ namespace TKHashTool.WPF {
 		}
 
 		private void _updateWorkingLink() {
-			_linkWorkingDirectory.ContentLink.Dispatch(p => p.Text = "Change working directory... (" + HashToolConfiguration.WorkingDirectory.CutFileName(60) + ")");
+			_linkWorkingDirectory.Dispatch(p => p.ContentLink = "Change working directory... (" + HashToolConfiguration.WorkingDirectory.CutFileName(60) + ")");
 		}
 
 
@@ -745,7 +745,7 @@ namespace TKHashTool.WPF {
 
 					_latestReport = latestReport;
 
-					_linkLastSelected.Dispatch(p => p.ContentLink.Text = "Select latest scan (" + Path.GetFileName(latestReport) + ")");
+					_linkLastSelected.Dispatch(p => p.ContentLink = "Select latest scan (" + Path.GetFileName(latestReport) + ")");
 					_linkLastSelected.Dispatch(p => p.Visibility = Visibility.Visible);
 					// The link is shown before saving, so it can point to a report whose save then
 					// fails.
