@@ -199,8 +199,8 @@ namespace TKHashTool {
 				ResourceEditor.SetSubData(clientData, HashToolConfiguration.HashToolStartSettings, subData);
 
 				// The timestamp makes each output name unique, e.g. "Hash
-				// Tool_2020-01-02-03-04-05.exe"; "hh" is the 12-hour clock.
-				var name = DateTime.Now.ToString("yyyy-MM-dd-hh-mm-ss", CultureInfo.InvariantCulture);
+				// Tool_2020-01-02-15-04-05.exe"; "HH" is the 24-hour clock.
+				var name = DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture);
 				var path = GrfPath.Combine(HashToolConfiguration.RoamingDirectory, String.Format("Output\\Hash Tool_{0}.exe", name));
 				GrfPath.CreateDirectoryFromFile(path);
 				File.WriteAllBytes(path, clientData);

@@ -306,9 +306,9 @@ namespace TKHashTool.WPF {
 				// First pass: exact duplicates (same TkPath) are dropped, and their size is taken
 				// back out of _overallSize so the remaining-time estimate stays correct.
 				if (di.ContainsKey(tkpath)) {
-					// Removing the item while moving forward shifts the next element into slot i,
-					// and the index still advances, so that element is skipped in this pass.
-					paths.Remove(tkpath);
+					// Removing the item shifts the next element into slot i, so the index steps
+					// back to check that element too.
+					paths.RemoveAt(i--);
 
 					if (tkpath.RelativePath == null) {
 						_overallSize -= (ulong)new FileInfo(tkpath.FilePath).Length;
@@ -332,7 +332,7 @@ namespace TKHashTool.WPF {
 					var path = tkpath.RelativePath ?? _removeHeadDirectory(tkpath.FilePath);
 
 					if (pathDi.ContainsKey(path)) {
-						paths.Remove(tkpath);
+						paths.RemoveAt(i--);
 
 						if (tkpath.RelativePath == null) {
 							_overallSize -= (ulong)new FileInfo(tkpath.FilePath).Length;
@@ -726,6 +726,7 @@ namespace TKHashTool.WPF {
 						data.HashMethod = HashToolConfiguration.Hash;
 						data.Hashes = hashes;
 						data.IsPartial = IsPartial;
+						data.HeadDirectory = HeadDirectory;
 
 						_tbFileProcessed.Text = "";
 						_tbTimeRemaining.Text = "";
@@ -736,20 +737,21 @@ namespace TKHashTool.WPF {
 					_progressBar.IsIndeterminate = true;
 
 					DateTime dt = DateTime.Now;
-					// The "hh" format gives a 12-hour clock with no AM/PM marker, so two scans
-					// made 12 hours apart in the same day produce the same report name.
-					string dateName = dt.ToString("yyyy-MM-dd-hh-mm-ss", CultureInfo.InvariantCulture);
+					// The "HH" format gives a 24-hour clock, so two scans made 12 hours apart get
+					// different report names.
+					string dateName = dt.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture);
 					string latestReport = GrfPath.Combine(HashToolConfiguration.RoamingDirectory, string.Format("Scans\\scan_{0}.tko", dateName));
 
 					GrfPath.CreateDirectoryFromFile(latestReport);
+
+					// The link is shown only once the report is saved, so it never points to a
+					// report whose save failed.
+					data.Save(latestReport);
 
 					_latestReport = latestReport;
 
 					_linkLastSelected.Dispatch(p => p.ContentLink = "Select latest scan (" + Path.GetFileName(latestReport) + ")");
 					_linkLastSelected.Dispatch(p => p.Visibility = Visibility.Visible);
-					// The link is shown before saving, so it can point to a report whose save then
-					// fails.
-					data.Save(latestReport);
 				}
 				catch (Exception err) {
 					ErrorHandler.HandleException(err, ErrorLevel.Warning);
@@ -786,6 +788,9 @@ namespace TKHashTool.WPF {
 					try {
 						HashToolConfiguration.WorkingDirectory = path;
 						Directory.SetCurrentDirectory(path);
+						// The next scan works out its head directory from the new working directory.
+						HeadDirectory = null;
+						lock (_removedHeadDirectories) _removedHeadDirectories.Clear();
 						_updateWorkingLink();
 					}
 					catch (Exception err) {
