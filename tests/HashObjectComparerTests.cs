@@ -17,7 +17,7 @@ namespace TKHashTool.Tests {
 		}
 
 		private static string[] _issues(HashObject master, HashObject user, bool useExactPath) {
-			return HashObjectComparer.GetIssues(master, user, useExactPath).Select(p => p.ValidationType + " " + (p.PathMaster ?? p.PathUser)).OrderBy(p => p).ToArray();
+			return HashObjectComparer.GetIssues(master, user, useExactPath).Select(p => p.ValidationType + " " + p.Path).OrderBy(p => p).ToArray();
 		}
 
 		[Fact]

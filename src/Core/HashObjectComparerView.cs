@@ -19,5 +19,12 @@ namespace TKHashTool.Core {
 		public String PathUser { get; private set; }
 		public String HashMaster { get; private set; }
 		public String HashUser { get; private set; }
+
+		/// <summary>
+		/// The master's path, or the user's where the master has none.
+		/// </summary>
+		public String Path {
+			get { return PathMaster ?? PathUser; }
+		}
 	}
 }
