@@ -790,7 +790,9 @@ namespace TKHashTool.WPF {
 						Directory.SetCurrentDirectory(path);
 						// The next scan works out its head directory from the new working directory.
 						HeadDirectory = null;
-						lock (_removedHeadDirectories) _removedHeadDirectories.Clear();
+						lock (_removedHeadDirectories) {
+							_removedHeadDirectories.Clear();
+						}
 						_updateWorkingLink();
 					}
 					catch (Exception err) {

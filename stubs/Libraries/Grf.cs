@@ -100,7 +100,7 @@ namespace GRF.Threading {
 		private readonly Action _action;
 		private readonly Int32 _interval;
 		private readonly Boolean _isBackground;
-		private Thread _thread;
+		private readonly Boolean _catchExceptions;
 
 		public GrfThread(Action action, IProgress progress, Int32 interval = 50, Object state = null, Boolean isBackground = false, Boolean catchExceptions = false) {
 			_action = action;
@@ -108,19 +108,18 @@ namespace GRF.Threading {
 			_interval = interval;
 			State = state;
 			_isBackground = isBackground;
-			CatchExceptions = catchExceptions;
+			_catchExceptions = catchExceptions;
 		}
 
 		public event Action<Object> ProgressUpdate;
 
 		public IProgress Progress { get; private set; }
 		public Object State { get; private set; }
-		public Boolean CatchExceptions { get; private set; }
 		public Exception Error { get; private set; }
 
 		/// <summary>Starts the action and calls finished on the worker thread once it has ended.</summary>
 		public void Start(Action finished) {
-			_thread = new Thread(() => {
+			new Thread(() => {
 				using (new Timer(_ => {
 					Action<Object> update = ProgressUpdate;
 					if (update != null) update(State);
@@ -129,13 +128,12 @@ namespace GRF.Threading {
 						_action();
 					}
 					catch (Exception err) {
-						if (!CatchExceptions) Error = err;
+						if (!_catchExceptions) Error = err;
 					}
 				}
 
 				finished();
-			}) { IsBackground = _isBackground };
-			_thread.Start();
+			}) { IsBackground = _isBackground }.Start();
 		}
 	}
 }
