@@ -73,17 +73,12 @@ namespace GRF.Image {
 
 	/// <summary>Holds encoded image data; TokeiLibrary's Cast decodes it.</summary>
 	public class GrfImage {
+		/// <summary>The size and type are worked out from the data when it is decoded.</summary>
 		public GrfImage(ref Byte[] data, Int32 width = -1, Int32 height = -1, GrfImageType type = GrfImageType.NotEvaluated) {
 			Data = data;
-			Width = width;
-			Height = height;
-			GrfImageType = type;
 		}
 
 		public Byte[] Data { get; private set; }
-		public Int32 Width { get; private set; }
-		public Int32 Height { get; private set; }
-		public GrfImageType GrfImageType { get; private set; }
 	}
 }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
-using System.Windows.Media.Imaging;
 using TokeiLibrary;
 using TokeiLibrary.WPF;
 using Utilities;
