@@ -170,9 +170,9 @@ namespace TKHashTool {
 		private void _generateTool() {
 			try {
 				var extra = "";
-				// Relative path, so the packer must sit in the current working directory; a
-				// missing file ends in the warning handler below.
-				var clientData = File.ReadAllBytes("_hashTool_clientPacker.exe");
+				// The packer sits beside the exe, whatever the working directory; a missing file
+				// ends in the warning handler below.
+				var clientData = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "_hashTool_clientPacker.exe"));
 				Byte[] subData = ResourceEditor.GetSubData(clientData, HashToolConfiguration.HashToolStartSettings, HashToolConfiguration.HashToolEndSettings);
 
 				switch (HashToolConfiguration.HashExploreMode) {

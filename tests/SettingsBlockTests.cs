@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using TKHashTool.ApplicationConfiguration;
 using TKHashTool.Core;
 using Xunit;
@@ -20,6 +22,14 @@ namespace TKHashTool.Tests {
 
 			// As _generateTool writes the client.
 			var client = File.ReadAllBytes(Path.Combine(_appDirectory, "_hashTool_clientPacker.exe"));
+			// The client runs alone: the libraries it needs are embedded in it.
+			using (var pe = new PEReader(new MemoryStream(client))) {
+				var metadata = pe.GetMetadataReader();
+				var resources = metadata.ManifestResources.Select(p => metadata.GetString(metadata.GetManifestResource(p).Name)).ToList();
+				Assert.Contains("costura.tokeilibrary.dll.compressed", resources);
+				Assert.Contains("costura.libraries.dll.compressed", resources);
+				Assert.Contains("costura.system.io.hashing.dll.compressed", resources);
+			}
 			var length = client.Length;
 			var block = _block(client);
 			var exclusions = HashToolConfiguration.CleanStringToString(string.Join(Environment.NewLine, Enumerable.Range(0, 40).Select(p => @"data\texture\excluded" + p + ".bmp")));
