@@ -36,6 +36,16 @@ namespace TKHashTool.Tests {
 			Assert.Equal(list, ResourceEditor.GetLineString(block, "ExclusionList"));
 			Assert.Equal("after", ResourceEditor.GetLineString(block, "Extra"));
 			Assert.Equal("[end]", ResourceEditor.GetLineString(block, 5));
+
+			// A value that fills its line exactly still ends on it.
+			block = Block("[start]", "ExclusionList=", "Extra=", "", "[end]");
+			list = new string('x', 86);
+
+			ResourceEditor.SetString("ExclusionList", block, list);
+			ResourceEditor.SetString("Extra", block, "after");
+
+			Assert.Equal(list, ResourceEditor.GetLineString(block, "ExclusionList"));
+			Assert.Equal("after", ResourceEditor.GetLineString(block, "Extra"));
 		}
 
 		[Fact]

@@ -31,7 +31,12 @@ namespace TKHashTool.ApplicationConfiguration {
 		}
 
 		public void Handle(object caller, String exception, ErrorLevel errorLevel) {
-			// Unlike the overload without caller, this one has no Application.Current null check.
+			// As in the overload without caller, errors raised while no WPF application exists are
+			// dropped.
+			if (Application.Current == null) {
+				return;
+			}
+
 			if (!Application.Current.Dispatcher.Invoke(() => Application.Current.MainWindow != null && Application.Current.MainWindow.IsLoaded)) {
 				// The caption uses the text after the last '.' of the caller's full type name, so
 				// "A.B.Foo" becomes "Foo".

@@ -93,9 +93,8 @@ namespace TKHashTool.Core {
 					default:
 						// Other extensions use the system icon for that extension; the true
 						// argument picks the small size, matching the large variant passing false.
-						System.Drawing.Icon icon = IconReader.GetFileIcon(extension, true);
-
-						var bmp = icon.ToBitmap();
+						using (System.Drawing.Icon icon = IconReader.GetFileIcon(extension, true))
+						using (var bmp = icon.ToBitmap())
 						using (MemoryStream ms = new MemoryStream()) {
 							bmp.Save(ms, ImageFormat.Png);
 							// GetBuffer returns the whole internal buffer, which can be longer
@@ -120,8 +119,8 @@ namespace TKHashTool.Core {
 			Byte[] data;
 
 			try {
-				System.Drawing.Icon icon = IconReader.GetFileIcon(extension, false);
-				var bmp = icon.ToBitmap();
+				using (System.Drawing.Icon icon = IconReader.GetFileIcon(extension, false))
+				using (var bmp = icon.ToBitmap())
 				using (MemoryStream ms = new MemoryStream()) {
 					bmp.Save(ms, ImageFormat.Png);
 					data = ms.GetBuffer();

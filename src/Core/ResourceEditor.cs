@@ -4,7 +4,8 @@ using Utilities.Services;
 
 namespace TKHashTool.Core {
 	/// <summary>
-	/// Settings are fixed-width lines of 102 bytes: 100 text bytes padded with '&lt;', then CRLF.
+	/// Settings are fixed-width lines of 102 bytes: 100 text bytes padded with '&lt;', then CRLF
+	/// (or '&lt;' and LF after text that fills all 100 bytes).
 	/// Line 3 starts at byte 306.
 	/// </summary>
 	public static class ResourceEditor {
@@ -31,7 +32,9 @@ namespace TKHashTool.Core {
 						hashTool[lineOffset + j] = (Byte) '<';
 					}
 
-					Buffer.BlockCopy(EncodingService.ANSI.GetBytes("\r\n"), 0, hashTool, lineOffset + 100, 2);
+					// Text that fills the last line leaves no room for the '<', which then takes
+					// the place of the CR.
+					Buffer.BlockCopy(EncodingService.ANSI.GetBytes(stringBytes.Length - i == 100 ? "<\n" : "\r\n"), 0, hashTool, lineOffset + 100, 2);
 					break;
 				}
 			}

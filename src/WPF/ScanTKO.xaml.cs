@@ -131,6 +131,8 @@ namespace TKHashTool.WPF {
 		}
 
 		private void _startScan(ICollection<Tuple<TkPath, byte[]>> hashes) {
+			List<GrfHolder> grfs = new List<GrfHolder>();
+
 			try {
 				Progress = -1;
 				IsCancelling = false;
@@ -146,14 +148,17 @@ namespace TKHashTool.WPF {
 				_mod10 = 0;
 
 				IsPartial = true;
-				List<GrfHolder> grfs = new List<GrfHolder>();
 				List<TkPath> paths = _getPaths(grfs);
 
 				Dictionary<string, GrfHolder> grfsDi = new Dictionary<string, GrfHolder>();
 
 				// The dictionary is keyed by file name, so a container loaded more than once keeps
-				// only its last GrfHolder; grfs is then rebuilt from these unique holders.
+				// only its last GrfHolder, the earlier ones being closed; grfs is then rebuilt from
+				// these unique holders.
 				foreach (GrfHolder p in grfs) {
+					if (grfsDi.ContainsKey(p.FileName))
+						grfsDi[p.FileName].Close();
+
 					grfsDi[p.FileName] = p;
 				}
 
@@ -288,6 +293,9 @@ namespace TKHashTool.WPF {
 				ErrorHandler.HandleException(err, ErrorLevel.Warning);
 			}
 			finally {
+				// Containers that a cancel or an error left unhashed are closed too.
+				grfs.ForEach(p => p.Close());
+
 				// The flags are reset after every run, so the next scan starts from a clean state;
 				// IsPartial keeps the result for _scanFinished.
 				IsCancelled = false;
@@ -436,7 +444,7 @@ namespace TKHashTool.WPF {
 						filesToAdd = _exclude(grf.FileTable.Files.Where(p => regex.IsMatch(p.ToLowerInvariant()))).Select(p => new TkPath { FilePath = grf.FileName, RelativePath = p }).ToList();
 					}
 					else {
-						var pathsOfFiles = _exclude(grf.FileTable.Files.Where(p => !processedFiles.Contains(p.ToLowerInvariant()) && regex.IsMatch(p.ToLowerInvariant())));
+						var pathsOfFiles = _exclude(grf.FileTable.Files.Where(p => !processedFiles.Contains(p, StringComparer.OrdinalIgnoreCase) && regex.IsMatch(p.ToLowerInvariant())));
 						processedFiles.AddRange(pathsOfFiles);
 						filesToAdd = pathsOfFiles.Select(p => new TkPath { FilePath = grf.FileName, RelativePath = p }).ToList();
 					}
@@ -459,7 +467,7 @@ namespace TKHashTool.WPF {
 						filesToAdd = _exclude(grf.FileTable.Files).Select(p => new TkPath { FilePath = grf.FileName, RelativePath = p }).ToList();
 					}
 					else {
-						var filesPath = _exclude(grf.FileTable.Files.Where(p => !processedFiles.Contains(p.ToLowerInvariant())));
+						var filesPath = _exclude(grf.FileTable.Files.Where(p => !processedFiles.Contains(p, StringComparer.OrdinalIgnoreCase)));
 						processedFiles.AddRange(filesPath);
 						filesToAdd = filesPath.Select(p => new TkPath { FilePath = grf.FileName, RelativePath = p }).ToList();
 					}
@@ -484,7 +492,7 @@ namespace TKHashTool.WPF {
 					filesToAdd = _exclude(grf.FileTable.Files).Select(p => new TkPath { FilePath = grf.FileName, RelativePath = p }).ToList();
 				}
 				else {
-					var filesPath = _exclude(grf.FileTable.Files.Where(p => !processedFiles.Contains(p.ToLowerInvariant())));
+					var filesPath = _exclude(grf.FileTable.Files.Where(p => !processedFiles.Contains(p, StringComparer.OrdinalIgnoreCase)));
 					processedFiles.AddRange(filesPath);
 					filesToAdd = filesPath.Select(p => new TkPath { FilePath = grf.FileName, RelativePath = p }).ToList();
 				}
@@ -630,12 +638,19 @@ namespace TKHashTool.WPF {
 		private IEnumerable<GrfHolder> _loadGrfs(IEnumerable<string> containers) {
 			List<GrfHolder> grfs = new List<GrfHolder>();
 
-			foreach (var container in containers) {
-				if (IsCancelling)
-					throw new OperationCanceledException();
+			try {
+				foreach (var container in containers) {
+					if (IsCancelling)
+						throw new OperationCanceledException();
 
-				var grfHolder = new GrfHolder(container, GrfLoadOptions.Normal);
-				grfs.Add(grfHolder);
+					var grfHolder = new GrfHolder(container, GrfLoadOptions.Normal);
+					grfs.Add(grfHolder);
+				}
+			}
+			catch {
+				// The holders loaded so far are never handed back, so they are closed here.
+				grfs.ForEach(p => p.Close());
+				throw;
 			}
 
 			return grfs;
