@@ -31,7 +31,7 @@ namespace TKHashTool {
 
 			Cursor = Cursors.Arrow;
 
-			_cbComparisonAlrightm.ItemsSource = HashToolConfiguration.Hashes;
+			_cbComparisonAlgorithm.ItemsSource = HashToolConfiguration.Hashes;
 			_loadGeneralUI();
 			// The second pass needs the controls and the Hashes list already bound, because it
 			// selects items and checks radio buttons.
@@ -56,7 +56,7 @@ namespace TKHashTool {
 			_rbAllFiles.Checked += delegate { HashToolConfiguration.HashExploreMode = HashExploreMethod.ByUsingEverything; };
 			_rbSpecificFiles.Checked += delegate { HashToolConfiguration.HashExploreMode = HashExploreMethod.ByUsingFixedPaths; };
 			_rbConfigData.Checked += delegate { HashToolConfiguration.HashExploreMode = HashExploreMethod.ByUsingDataIni; };
-			_cbComparisonAlrightm.SelectionChanged += delegate { HashToolConfiguration.Hash = _cbComparisonAlrightm.SelectedItem as Utilities.Hash.IHash; };
+			_cbComparisonAlgorithm.SelectionChanged += delegate { HashToolConfiguration.Hash = _cbComparisonAlgorithm.SelectedItem as Utilities.Hash.IHash; };
 
 			_cbMoreThanOnce.IsChecked = HashToolConfiguration.CanBeHashedMoreThanOnce;
 			_cbStartHashing.IsChecked = HashToolConfiguration.StartHashing;
@@ -104,7 +104,7 @@ namespace TKHashTool {
 
 			// Selects the first hash by default; in client mode it is replaced by the stored hash
 			// below.
-			_cbComparisonAlrightm.SelectedIndex = 0;
+			_cbComparisonAlgorithm.SelectedIndex = 0;
 
 			if (HashToolConfiguration.IsUserMode) {
 				Title += " - Client";
@@ -126,7 +126,7 @@ namespace TKHashTool {
 				HashToolConfiguration.ExclusionList = ResourceEditor.GetLineString(clientData, "ExclusionList");
 				HashToolConfiguration.FileSizeLimit = UInt64.Parse(ResourceEditor.GetLineString(clientData, "FileSizeLimit"));
 
-				_cbComparisonAlrightm.SelectedItem = HashToolConfiguration.Hash;
+				_cbComparisonAlgorithm.SelectedItem = HashToolConfiguration.Hash;
 
 				_cbMoreThanOnce.IsChecked = HashToolConfiguration.CanBeHashedMoreThanOnce;
 				_cbStartHashing.IsChecked = HashToolConfiguration.StartHashing;
@@ -187,7 +187,7 @@ namespace TKHashTool {
 				// IsUserMode is forced to True so the copy opens in client mode.
 				ResourceEditor.SetString("IsUserMode", subData, "True");
 				ResourceEditor.SetString("ExploreMethod", subData, ((Byte) HashToolConfiguration.HashExploreMode).ToString(CultureInfo.InvariantCulture));
-				ResourceEditor.SetString("HashType", subData, _cbComparisonAlrightm.SelectedIndex.ToString(CultureInfo.InvariantCulture));
+				ResourceEditor.SetString("HashType", subData, _cbComparisonAlgorithm.SelectedIndex.ToString(CultureInfo.InvariantCulture));
 				ResourceEditor.SetString("CanBeHashedMoreThanOnce", subData, HashToolConfiguration.CanBeHashedMoreThanOnce.ToString());
 				ResourceEditor.SetString("StartsHashingAfterLoad", subData, HashToolConfiguration.StartHashing.ToString());
 				ResourceEditor.SetString("ExclusionList", subData, HashToolConfiguration.CleanStringToString(HashToolConfiguration.ExclusionList));
