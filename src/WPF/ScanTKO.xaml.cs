@@ -32,7 +32,7 @@ namespace TKHashTool.WPF {
 	/// </summary>
 	public partial class ScanTkHo : UserControl, IComponentConnector, IProgress {
 		private const double _smoothingFactor = 0.05f;
-		private readonly object _debugLock = new object();
+		private readonly object _hashesLock = new object();
 		private readonly Dictionary<string, Regex> _regexes = new Dictionary<string, Regex>();
 		private readonly Dictionary<string, string> _removedHeadDirectories = new Dictionary<string, string>();
 
@@ -43,7 +43,7 @@ namespace TKHashTool.WPF {
 		private string _currentFile = "";
 		private string _headDirectory;
 		private string _latestReport;
-		private int _mod10;
+		private int _refreshCounter;
 		private int _numOfFilesProcessed;
 		private int _numberOfFiles;
 		private ulong _oldCurrentSizeProcessed;
@@ -145,7 +145,7 @@ namespace TKHashTool.WPF {
 				_overallSize = 0;
 				_currentSizeProcessed = 0;
 				_oldCurrentSizeProcessed = 0;
-				_mod10 = 0;
+				_refreshCounter = 0;
 
 				IsPartial = true;
 				List<TkPath> paths = _getPaths(grfs);
@@ -174,7 +174,7 @@ namespace TKHashTool.WPF {
 
 				var systemFiles = paths.Where(p => p.RelativePath == null).Select(p => p.FilePath).ToList();
 				// System files are hashed in parallel, so every write to hashes and to the shared
-				// counters goes through _debugLock; _currentFile is written without the lock and
+				// counters goes through _hashesLock; _currentFile is written without the lock and
 				// is only used for display.
 				Parallel.For(0, systemFiles.Count, i => {
 					if (IsCancelling) {
@@ -191,14 +191,14 @@ namespace TKHashTool.WPF {
 						// the report lists them; they are not added to the processed size or
 						// count.
 						if (fileSize > HashToolConfiguration.FileSizeLimit) {
-							lock (_debugLock) {
+							lock (_hashesLock) {
 								hashes.Add(new Tuple<TkPath, byte[]>(new TkPath { FilePath = _removeHeadDirectory(file) }, HashToolConfiguration.Hash.Error));
 							}
 						}
 						else {
 							var hash = new Tuple<TkPath, byte[]>(new TkPath { FilePath = _removeHeadDirectory(file) }, HashToolConfiguration.Hash.ComputeByteHash(File.ReadAllBytes(file)));
 
-							lock (_debugLock) {
+							lock (_hashesLock) {
 								hashes.Add(hash);
 								_currentSizeProcessed += fileSize;
 								_numOfFilesProcessed++;
@@ -206,7 +206,7 @@ namespace TKHashTool.WPF {
 						}
 					}
 					catch {
-						lock (_debugLock) {
+						lock (_hashesLock) {
 							hashes.Add(new Tuple<TkPath, byte[]>(new TkPath { FilePath = _removeHeadDirectory(file) }, HashToolConfiguration.Hash.Error));
 						}
 					}
@@ -241,7 +241,7 @@ namespace TKHashTool.WPF {
 								// Entries that are over the size limit or marked GrfEditorCrypted
 								// are recorded with the Error hash and are never decompressed.
 								if (size > HashToolConfiguration.FileSizeLimit || (entry.Flags & EntryType.GrfEditorCrypted) == EntryType.GrfEditorCrypted) {
-									lock (_debugLock) {
+									lock (_hashesLock) {
 										hashes.Add(new Tuple<TkPath, byte[]>(new TkPath { FilePath = header, RelativePath = entry.RelativePath}, HashToolConfiguration.Hash.Error));
 									}
 								}
@@ -252,7 +252,7 @@ namespace TKHashTool.WPF {
 											RelativePath = entry.RelativePath
 										}, HashToolConfiguration.Hash.ComputeByteHash(grf.GetDecompressedData(entry)));
 
-									lock (_debugLock) {
+									lock (_hashesLock) {
 										hashes.Add(hash);
 										_currentSizeProcessed += size;
 										_numOfFilesProcessed++;
@@ -260,7 +260,7 @@ namespace TKHashTool.WPF {
 								}
 							}
 							catch {
-								lock (_debugLock) {
+								lock (_hashesLock) {
 									hashes.Add(new Tuple<TkPath, byte[]>(new TkPath { FilePath = header, RelativePath = entry.RelativePath }, HashToolConfiguration.Hash.Error));
 								}
 							}
@@ -430,12 +430,12 @@ namespace TKHashTool.WPF {
 				foreach (GrfHolder grf in grfsToAdd) {
 					// Entry names and patterns are compared in lower case, so matching is
 					// case-insensitive; compiled regexes are cached by pattern text.
-					var relativePath = Methods.WildcardToRegex(path.RelativePath).ToLowerInvariant();
+					var pattern = Methods.WildcardToRegex(path.RelativePath).ToLowerInvariant();
 
-					if (!_regexes.ContainsKey(relativePath))
-						_regexes[relativePath] = new Regex(relativePath);
+					if (!_regexes.ContainsKey(pattern))
+						_regexes[pattern] = new Regex(pattern);
 
-					var regex = _regexes[relativePath];
+					var regex = _regexes[pattern];
 					List<TkPath> filesToAdd;
 
 					// A null processedFiles means repeat hashing is allowed, so no entries are
@@ -613,18 +613,18 @@ namespace TKHashTool.WPF {
 				return files.ToList();
 
 			var excludedFiles = HashToolConfiguration.CleanString(HashToolConfiguration.ExclusionList);
-			string nonRegex;
+			string pattern;
 			var fls = files.ToList();
 
 			foreach (string exFile in excludedFiles) {
-				nonRegex = Methods.WildcardToRegex(exFile).ToLowerInvariant();
+				pattern = Methods.WildcardToRegex(exFile).ToLowerInvariant();
 				Regex regex;
 
-				if (_regexes.ContainsKey(nonRegex))
-					regex = _regexes[nonRegex];
+				if (_regexes.ContainsKey(pattern))
+					regex = _regexes[pattern];
 				else {
-					regex = new Regex(nonRegex);
-					_regexes[nonRegex] = regex;
+					regex = new Regex(pattern);
+					_regexes[pattern] = regex;
 				}
 
 				// Exclusion patterns are matched against the path relative to HeadDirectory, in
@@ -708,10 +708,10 @@ namespace TKHashTool.WPF {
 
 					// The counter cycles 1, 2, 0, so the speed and remaining time labels refresh
 					// only on every third tick, while the average is updated on every tick.
-					_mod10++;
-					_mod10 %= 3;
+					_refreshCounter++;
+					_refreshCounter %= 3;
 
-					if (_mod10 == 0) {
+					if (_refreshCounter == 0) {
 						_tbProcessingSpeed.Text = ((long)_averageSpeed).FileSizeToString() + "/s";
 
 						// The remaining bytes are divided by the smoothed speed, plus one second
