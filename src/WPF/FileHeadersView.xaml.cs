@@ -55,7 +55,7 @@ namespace TKHashTool.WPF
             // Each side is filled on its own. A null object leaves that side's fields as they
             // were, while its path is still kept for the link.
             if (_hoMaster != null)
-                Dispatcher.Invoke((Action)(() =>
+                Dispatcher.Invoke(() =>
                     {
                         _tbReadExploringMethodMaster.Text = hoMaster.ExploreMethod.ToString();
                         _tbReadHashMethodMaster.Text = hoMaster.HashMethod.ToString();
@@ -64,16 +64,16 @@ namespace TKHashTool.WPF
                         _tbReadNumberOfFilesMaster.Text = hoMaster.NumberOfFilesHashed.ToString(CultureInfo.InvariantCulture);
                         _tbReadPartialMaster.Text = hoMaster.IsPartial.ToString();
                         _tbReadHeadDirectoryMaster.Text = hoMaster.HeadDirectory;
-                    }));
+                    });
             if (_hoUser != null)
-                Dispatcher.Invoke((Action)(() => 
+                Dispatcher.Invoke(() =>
                     {
                         _tbReadExploringMethodUser.Text = hoUser.ExploreMethod.ToString();
                         _tbReadHashMethodUser.Text = hoUser.HashMethod.ToString();
                         _tbReadNumberOfFilesUser.Text = hoUser.NumberOfFilesHashed.ToString(CultureInfo.InvariantCulture);
                         _tbReadPartialUser.Text = hoUser.IsPartial.ToString();
                         _tbReadHeadDirectoryUser.Text = hoUser.HeadDirectory;
-                    }));
+                    });
         }
 
         private void _linkSelectUser_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -21,7 +21,6 @@ using Utilities.Services;
 using TokeiLibrary;
 using TokeiLibrary.Paths;
 using TokeiLibrary.WPF.Styles;
-using System.Windows.Markup;
 using System.Threading.Tasks;
 
 namespace TKHashTool.WPF {
@@ -30,7 +29,7 @@ namespace TKHashTool.WPF {
 	/// <summary>
 	/// Lógica de interacción para ScanTKO.xaml
 	/// </summary>
-	public partial class ScanTkHo : UserControl, IComponentConnector, IProgress {
+	public partial class ScanTkHo : UserControl, IProgress {
 		private const double _smoothingFactor = 0.05f;
 		private readonly object _hashesLock = new object();
 		private readonly Dictionary<string, Regex> _regexes = new Dictionary<string, Regex>();
