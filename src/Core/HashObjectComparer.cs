@@ -23,7 +23,7 @@ namespace TKHashTool.Core
 
             // Distinct archive files that hold user entries. Each one is tried below as a new
             // container for master archive entries.
-            var normalItems = (from p in hoUser.Hashes where !string.IsNullOrEmpty(p.Item1.RelativePath) select p.Item1.FilePath).Distinct().ToList();
+            var userContainers = (from p in hoUser.Hashes where !string.IsNullOrEmpty(p.Item1.RelativePath) select p.Item1.FilePath).Distinct().ToList();
 
             for (int i = 0; i < hoMaster.Hashes.Count; i++)
             {
@@ -63,10 +63,10 @@ namespace TKHashTool.Core
                 }
             }
 
-            List<string> dictMasterChecked = new List<string>();
+            List<string> masterChecked = new List<string>();
             string pathSpecific = null;
             string pathFull = null;
-            string pathNormal = null;
+            string userContainer = null;
             bool error;
             foreach (var dictMasterItem in dictMasterExact)
             {
@@ -89,18 +89,18 @@ namespace TKHashTool.Core
 
                         error = false;
                         dictUser.Remove(pathSpecific);
-                        dictMasterChecked.Add(dictMasterItem.Key);
+                        masterChecked.Add(dictMasterItem.Key);
 
                     }
                     // Every user archive holding the same inner path matches. One master entry can
-                    // consume several user entries, and can also be added to dictMasterChecked
+                    // consume several user entries, and can also be added to masterChecked
                     // more than once.
-                    for (int i = 0; i < normalItems.Count; i++)
+                    for (int i = 0; i < userContainers.Count; i++)
                     {
-                        pathNormal = normalItems[i];
+                        userContainer = userContainers[i];
                         // Matching relies on user full paths having the form container + "?" +
                         // inner path.
-                        pathFull = pathNormal + "?" + pathSpecific;
+                        pathFull = userContainer + "?" + pathSpecific;
                         if (dictUser.ContainsKey(pathFull))
                         {
                             if (!Methods.ByteArrayCompare(dictMasterItem.Value, dictUser[pathFull])) //if different hash
@@ -121,7 +121,7 @@ namespace TKHashTool.Core
 
                             error = false;
                             dictUser.Remove(pathFull);
-                            dictMasterChecked.Add(dictMasterItem.Key);
+                            masterChecked.Add(dictMasterItem.Key);
                         }
                     }
 
@@ -142,7 +142,7 @@ namespace TKHashTool.Core
                         }
 
                         dictUser.Remove(dictMasterItem.Key);
-                        dictMasterChecked.Add(dictMasterItem.Key);
+                        masterChecked.Add(dictMasterItem.Key);
                     }
                     else
                     {
@@ -152,9 +152,9 @@ namespace TKHashTool.Core
             }
 
             // Drops any matched master key still left in dictUser, so it is not listed as extra.
-            for (int i = 0; i < dictMasterChecked.Count; i++)
+            for (int i = 0; i < masterChecked.Count; i++)
             {
-                dictUser.Remove(dictMasterChecked[i]);
+                dictUser.Remove(masterChecked[i]);
             }
 
             // Whatever user entry was never matched or removed is extra.

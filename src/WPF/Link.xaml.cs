@@ -12,7 +12,7 @@ namespace TKHashTool.WPF
         {
             InitializeComponent();
             // Content set before loading is stored and applied here.
-            Loaded += (e, a) =>
+            Loaded += (sender, args) =>
             {
                 if (ContentLink != null)
                     _link.Content = ContentLink;

@@ -45,27 +45,27 @@ namespace TKHashTool.WPF {
 				TkPatch patch = new TkPatch(fileName);
 				// The table is copied into a list once because it is enumerated several times
 				// below.
-				List<TkPatchEntry> pathes = patch.Table.ToList();
+				List<TkPatchEntry> entries = patch.Table.ToList();
 
 				// Adds the root node first, so that every later path has a parent.
 				_treeViewPathManager.AddPath(new TkPath {FilePath = "RO Folder", RelativePath = ""});
 
 				// Directories are added sorted and without duplicates before any file, so parent
 				// nodes always exist.
-				List<String> paths = pathes.Select(p => Path.GetDirectoryName(p.TkPath.GetFullPath())).Distinct().
+				List<String> paths = entries.Select(p => Path.GetDirectoryName(p.TkPath.GetFullPath())).Distinct().
 					OrderBy(p => p).ToList();
 
 				foreach (String str in paths) {
 					_treeViewPathManager.AddPath(new TkPath {FilePath = "RO Folder", RelativePath = str});
 				}
 
-				foreach (String str in pathes.Where(p => !p.Flags.HasFlags(EntryType.RemoveFile)).Select(
+				foreach (String str in entries.Where(p => !p.Flags.HasFlags(EntryType.RemoveFile)).Select(
 					p => p.TkPath.GetFullPath()).OrderBy(p => p).Where(p => !String.IsNullOrEmpty(p))) {
 					// '?' in entry paths is turned into a path separator so the tree splits on it.
 					_treeViewPathManager.AddPath(new TkPath {FilePath = "RO Folder", RelativePath = str.Replace("?", "\\")});
 				}
 
-				foreach (String str in pathes.Where(p => p.Flags.HasFlags(EntryType.RemoveFile)).Select(
+				foreach (String str in entries.Where(p => p.Flags.HasFlags(EntryType.RemoveFile)).Select(
 					p => p.TkPath.GetFullPath()).OrderBy(p => p).Where(p => !String.IsNullOrEmpty(p))) {
 					// The "_x" suffix marks removed files; it maps to the ".x" error icon in the
 					// icon provider.
